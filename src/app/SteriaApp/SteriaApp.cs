@@ -177,6 +177,17 @@ namespace SteriaApp
 			}
 		}
 
+		public SteriaApp()
+		{
+			InitializeComponent();
+			steria = new STERIAPAYLib.SteriaPayApiClass();
+			steria.OnSteriaReturn += new STERIAPAYLib.OnSteriaReturnEventHandler(this.SteriaReturn);
+			steria.OnSteriaStatus += new STERIAPAYLib.OnSteriaStatusEventHandler(this.SteriaStatus);
+			SettOpp();
+			if (LoggingAktivert())
+				InitLogg();
+		}
+
 		[STAThread]
 		static void Main() 
 		{
