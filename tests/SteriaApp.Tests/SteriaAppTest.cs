@@ -150,6 +150,14 @@ namespace SteriaApp.Tests
 			Trykk("uxXrapport");
 			StringAssert.StartsWith("0;X-rapport", Svar());
 			StringAssert.Contains("Transaksjonen ble godkjent", Memo());
+			// Terminalen svarer med en kode som verken er godkjent eller avvist
+			object steria = typeof(SteriaApp).GetField("steria", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
+			PaSkjermen(delegate
+			{
+				steria.GetType().GetField("result").SetValue(steria, 0);
+				typeof(SteriaApp).GetMethod("steria_OnSteriaReturn", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, null);
+			});
+			Assert.AreEqual("1;OnSteriaReturn: Ukjent resultat: 0", Svar());
 		}
 
 		[Test]

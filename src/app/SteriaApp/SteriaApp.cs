@@ -583,6 +583,7 @@ namespace SteriaApp
 			{
 				Description="OnSteriaReturn: Ukjent resultat: "+steria.result;
 				AddToLogg(Description, true);
+				sendToMelrefen("1",Description);
 			}
 			SetInteractiveState(true);
 			uxLukk.Enabled=true;
