@@ -229,7 +229,7 @@ namespace SteriaApp
 
 		#region Windows Form Designer generated code
 
-		private void SofieApp_Closing(object sender, System.Windows.Forms.FormClosingEventArgs e)
+		private void SteriaApp_Closing(object sender, System.Windows.Forms.FormClosingEventArgs e)
 		{
 			DialogResult retval;
 			if(e.CloseReason != CloseReason.WindowsShutDown)
@@ -429,7 +429,7 @@ namespace SteriaApp
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "SteriaApp 1.1.4";
 			this.Activated += new System.EventHandler(this.SteriaApp_Activated);
-			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.SofieApp_Closing);
+			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.SteriaApp_Closing);
 			this.Load += new System.EventHandler(this.SteriaApp_Load);
 			this.uxBettermverktoy.ResumeLayout(false);
 			((System.ComponentModel.ISupportInitialize)(this.fileWatcher)).EndInit();
