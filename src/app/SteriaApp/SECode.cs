@@ -79,11 +79,11 @@ namespace SteriaApp
 		/// <returns>Tallet i "print"-stringen, eller -1 om det ikke er et tall</returns>
 		public static int DecodePrintNormal(string printNormal)
 		{
-			string harKortHar = printNormal.Substring(printNormal.Length-3,3);
+			string kortselskap = printNormal.Substring(printNormal.Length-3,3);
 			int verdi = -1;
 			try 
 			{
-				verdi = int.Parse(harKortHar);
+				verdi = int.Parse(kortselskap);
 			}
 			catch (System.Exception)
 			{
