@@ -191,9 +191,8 @@ namespace SteriaApp
 		[STAThread]
 		static void Main() 
 		{
-			bool fOK=true;
 			bool fCreatedNew=true;
-			System.Threading.Mutex sem = new System.Threading.Mutex(fOK,"SteriaApp",out fCreatedNew);
+			System.Threading.Mutex sem = new System.Threading.Mutex(true,"SteriaApp",out fCreatedNew);
 			if (!fCreatedNew) 
 			{
 				MessageBox.Show("SteriaApp ser ut til å kjøre allerede");
